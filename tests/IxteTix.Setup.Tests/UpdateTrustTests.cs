@@ -50,41 +50,43 @@ public class UpdateTrustTests
     }
     static UpdateArtifact Artifact(string url) { return new UpdateArtifact { Url = url, Bytes = 1, Sha256 = new string('a', 64) }; }
 
-    [Fact]
-    public void LatestReleaseDownloadsAVerifiedClientPackage()
+    // The stand-in's latest release, and a file to download into, in a new folder that is removed afterwards.
+    static void DownloadClient(Action<ReleaseInfo, string> test)
     {
         ReleaseInfo release = UpdateTrust.Latest();
         string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
-        try
+        try { test(release, Path.Combine(folder, "client.zip")); }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public void LatestReleaseDownloadsAVerifiedClientPackage()
+    {
+        DownloadClient((release, file) =>
         {
             var progress = new List<int>();
-            UpdateTrust.Download(release.Artifacts["client"], release.Build, Path.Combine(folder, "client.zip"), progress.Add, () => false);
+            UpdateTrust.Download(release.Artifacts["client"], release.Build, file, progress.Add, () => false);
             Assert.Equal(100, progress.Last());
-            using (var package = new ClientPackage(Path.Combine(folder, "client.zip")))
+            using (var package = new ClientPackage(file))
             {
                 Assert.Equal(new object[] { StandInBuild, StandInVersion }, new object[] { package.Manifest.Build, package.Manifest.Version });
                 string app = Path.Combine(Here, "stand-in-app");
                 var expected = Directory.GetFiles(app, "*", SearchOption.AllDirectories).Select(f => InstallEngine.Relative(f.Substring(app.Length + 1)) + " " + new FileInfo(f).Length + " " + Package.Hash(f));
                 Assert.Equal(expected.OrderBy(f => f), package.Manifest.Files.Select(f => InstallEngine.Relative(f.Path) + " " + f.Bytes + " " + f.Sha256).OrderBy(f => f));
             }
-        }
-        finally { Directory.Delete(folder, true); }
+        });
     }
 
     [Fact]
     public void CancelledDownloadLeavesNoFile()
     {
-        ReleaseInfo release = UpdateTrust.Latest();
-        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        try
+        DownloadClient((release, file) =>
         {
             int calls = 0;
-            Assert.Throws<OperationCanceledException>(() => UpdateTrust.Download(release.Artifacts["client"], release.Build, Path.Combine(folder, "client.zip"), p => { }, () => ++calls > 1));
-            Assert.Empty(Directory.GetFileSystemEntries(folder));
-        }
-        finally { Directory.Delete(folder, true); }
+            Assert.Throws<OperationCanceledException>(() => UpdateTrust.Download(release.Artifacts["client"], release.Build, file, p => { }, () => ++calls > 1));
+            Assert.Empty(Directory.GetFileSystemEntries(Path.GetDirectoryName(file)));
+        });
     }
 
     [Fact]
