@@ -103,8 +103,11 @@ namespace IxteTix.Setup {
             if (removed) return Stack(Text(chinese ? "IxteTix 已卸载。" : "IxteTix has been removed.", 22), Buttons(close));
             return Stack(Text(chinese ? "IxteTix 已安装。" : "IxteTix is installed.", 22), Text(directory, 13),
                 Buttons(Command(chinese ? "打开 IxteTix" : "Open IxteTix", delegate {
-                    Process.Start(new ProcessStartInfo(Path.Combine(directory, "IxteTix.exe")) { UseShellExecute = true, WorkingDirectory = directory }); Close();
+                    OpenApp(directory);
                 }), close));
+        }
+        void OpenApp(string directory) {
+            Process.Start(new ProcessStartInfo(Path.Combine(directory, "IxteTix.exe")) { UseShellExecute = true, WorkingDirectory = directory }); Close();
         }
         UIElement ErrorPage(string error) {
             return Stack(Text(chinese ? "操作未能完成" : "The operation could not be completed", 22), Text(error, 13),
@@ -184,7 +187,7 @@ namespace IxteTix.Setup {
             if (back != null && failure is OperationCanceledException) back(null);
             else if (back != null && declined != null && declined.NativeErrorCode == 1223) back(chinese ? "需要管理员权限才能继续。" : "Administrator permission is needed to continue.");
             else if (failure != null) Open(ErrorPage(failure.Message));
-            else if (Program.IsUpdate) { Process.Start(new ProcessStartInfo(Path.Combine(directory, "IxteTix.exe")) { UseShellExecute = true, WorkingDirectory = directory }); Close(); }
+            else if (Program.IsUpdate) { OpenApp(directory); }
             else Open(DonePage(directory, operation == "remove"));
         }
 
