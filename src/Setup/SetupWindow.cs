@@ -96,10 +96,11 @@ namespace IxteTix.Setup {
             return Stack(Text(chinese ? "卸载 IxteTix" : "Uninstall IxteTix", 22),
                 Text(chinese ? "要从以下位置删除 IxteTix 吗？\n" + root : "Remove IxteTix from this folder?\n" + root, 13), text,
                 Buttons(Command(chinese ? "卸载" : "Uninstall", delegate { Deliver(chinese ? "正在卸载 IxteTix" : "Uninstalling IxteTix", root, "remove", again => Open(UninstallPage(again))); }),
-                    Command(chinese ? "关闭" : "Close", delegate { Close(); })));
+                    CloseButton()));
         }
+        Button CloseButton() { return Command(chinese ? "关闭" : "Close", delegate { Close(); }); }
         UIElement DonePage(string directory, bool removed) {
-            var close = Command(chinese ? "关闭" : "Close", delegate { Close(); });
+            var close = CloseButton();
             if (removed) return Stack(Text(chinese ? "IxteTix 已卸载。" : "IxteTix has been removed.", 22), Buttons(close));
             return Stack(Text(chinese ? "IxteTix 已安装。" : "IxteTix is installed.", 22), Text(directory, 13),
                 Buttons(Command(chinese ? "打开 IxteTix" : "Open IxteTix", delegate {
@@ -111,11 +112,11 @@ namespace IxteTix.Setup {
         }
         UIElement ErrorPage(string error) {
             return Stack(Text(chinese ? "操作未能完成" : "The operation could not be completed", 22), Text(error, 13),
-                Buttons(Command(chinese ? "关闭" : "Close", delegate { Close(); })));
+                Buttons(CloseButton()));
         }
 
         void Preview(string name) {
-            folder.Text = Sample; summary.Text = (chinese ? "版本 " : "Version ") + "0.1.0 · " + Megabytes(48 * 1024 * 1024);
+            folder.Text = Sample; summary.Text = Summary("0.1.0", 48 * 1024 * 1024);
             progressTitle.Text = chinese ? "正在安装 IxteTix" : "Installing IxteTix"; bar.Value = 42; step.Text = Words("extract");
             if (name == "progress") Open(progressPage);
             else if (name == "done") Open(DonePage(Sample, false));
@@ -124,10 +125,12 @@ namespace IxteTix.Setup {
             else Open(installPage);
         }
 
-        static string Megabytes(long bytes) { return (bytes / 1048576.0).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " MB"; }
+        string Summary(string version, long bytes) {
+            return (chinese ? "版本 " : "Version ") + version + (chinese ? " · 所需空间 " : " · Size ") +
+                (bytes / 1048576.0).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " MB";
+        }
         void Summarize() {
-            if (manifest != null) summary.Text = (chinese ? "版本 " : "Version ") + manifest.Version + (chinese ? " · 所需空间 " : " · Size ") +
-                Megabytes(InstallEngine.InstalledBytes(manifest, manifest.UninstallerBytes, folder.Text));
+            if (manifest != null) summary.Text = Summary(manifest.Version, InstallEngine.InstalledBytes(manifest, manifest.UninstallerBytes, folder.Text));
         }
         async void Fetch() {
             summary.Text = chinese ? "正在获取最新版本…" : "Checking for the latest version…";
