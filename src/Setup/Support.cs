@@ -73,16 +73,17 @@ public static class Package {
   private static PackageManifest embedded;
   /// <summary>
   /// With External set, its manifest is returned unchecked here. Otherwise the embedded signature
-  /// resource is parsed once and the embedded uninstaller stream is verified against
-  /// UninstallerBytes and UninstallerSha256.
+  /// resource is parsed, the embedded uninstaller stream is verified against UninstallerBytes and
+  /// UninstallerSha256, and the manifest is cached only once both pass.
   /// </summary>
   public static PackageManifest Manifest(){
     if(External!=null)return External.Manifest;
     if(embedded!=null)return embedded;
+    PackageManifest manifest;
     // ReadSmall receives 256 * 1024 (262,144) as its size argument.
-    using(Stream stream=Resource("package.signature.json"))embedded=UpdateTrust.PackageMetadata(UpdateTrust.ReadSmall(stream,256*1024));
-    using(Stream stream=Resource("uninstall.exe"))UpdateTrust.CheckHash(stream,embedded.UninstallerBytes,embedded.UninstallerSha256);
-    return embedded;
+    using(Stream stream=Resource("package.signature.json"))manifest=UpdateTrust.PackageMetadata(UpdateTrust.ReadSmall(stream,256*1024));
+    using(Stream stream=Resource("uninstall.exe"))UpdateTrust.CheckHash(stream,manifest.UninstallerBytes,manifest.UninstallerSha256);
+    return embedded=manifest;
   }
   /// <summary>
   /// Returns uppercase hex without separators: BitConverter yields "AB-01-…", and dropping the
