@@ -103,9 +103,7 @@ namespace IxteTix.Setup {
             var close = CloseButton();
             if (removed) return Stack(Text(chinese ? "IxteTix 已卸载。" : "IxteTix has been removed.", 22), Buttons(close));
             return Stack(Text(chinese ? "IxteTix 已安装。" : "IxteTix is installed.", 22), Text(directory, 13),
-                Buttons(Command(chinese ? "打开 IxteTix" : "Open IxteTix", delegate {
-                    OpenApp(directory);
-                }), close));
+                Buttons(Command(chinese ? "打开 IxteTix" : "Open IxteTix", delegate { OpenApp(directory); }), close));
         }
         void OpenApp(string directory) {
             Process.Start(new ProcessStartInfo(Path.Combine(directory, "IxteTix.exe")) { UseShellExecute = true, WorkingDirectory = directory }); Close();
@@ -190,7 +188,7 @@ namespace IxteTix.Setup {
             if (back != null && failure is OperationCanceledException) back(null);
             else if (back != null && declined != null && declined.NativeErrorCode == 1223) back(chinese ? "需要管理员权限才能继续。" : "Administrator permission is needed to continue.");
             else if (failure != null) Open(ErrorPage(failure.Message));
-            else if (Program.IsUpdate) { OpenApp(directory); }
+            else if (Program.IsUpdate) OpenApp(directory);
             else Open(DonePage(directory, operation == "remove"));
         }
 
