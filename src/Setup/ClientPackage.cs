@@ -22,7 +22,7 @@ namespace IxteTix.Setup
                 if(zip.Entries.Count != 3 || expected.Any(n => zip.Entries.Count(e => e.FullName == n) != 1))
                     throw new InvalidDataException("Invalid package entries.");
                 using(var stream = zip.GetEntry("package.signature.json").Open())
-                    Manifest = UpdateTrust.PackageMetadata(UpdateTrust.ReadSmall(stream, 256 * 1024));
+                    Manifest = UpdateTrust.PackageMetadata(UpdateTrust.ReadSmall(stream, UpdateTrust.MaxManifest));
                 if(Manifest.Channel != "website") throw new InvalidDataException("This package is managed by Steam.");
                 using(var archive = Archive()) UpdateTrust.CheckHash(archive, Manifest.ArchiveBytes, Manifest.ArchiveSha256);
                 using(var uninstaller = Uninstaller()) UpdateTrust.CheckHash(uninstaller, Manifest.UninstallerBytes, Manifest.UninstallerSha256);

@@ -57,7 +57,7 @@ namespace IxteTix.Setup {
             string markerPath = Under(directory, MarkerName);
             if (File.Exists(markerPath)) {
                 PackageManifest existing;
-                using (var input = File.OpenRead(markerPath)) existing = UpdateTrust.InstalledMetadata(UpdateTrust.ReadSmall(input, 262144));
+                using (var input = File.OpenRead(markerPath)) existing = UpdateTrust.InstalledMetadata(UpdateTrust.ReadSmall(input, UpdateTrust.MaxManifest));
                 if (existing.Channel != "website") throw new InvalidDataException("This package cannot update another edition.");
                 if (manifest.Build < existing.Build) throw new InvalidDataException("Package downgrade is not supported.");
                 string[] owned = existing.Files.Select(f => Relative(f.Path)).Concat(new[] { MarkerName, "Uninstall.exe" }).ToArray();

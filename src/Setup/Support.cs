@@ -80,8 +80,7 @@ public static class Package {
     if(External!=null)return External.Manifest;
     if(embedded!=null)return embedded;
     PackageManifest manifest;
-    // ReadSmall receives 256 * 1024 (262,144) as its size argument.
-    using(Stream stream=Resource("package.signature.json"))manifest=UpdateTrust.PackageMetadata(UpdateTrust.ReadSmall(stream,256*1024));
+    using(Stream stream=Resource("package.signature.json"))manifest=UpdateTrust.PackageMetadata(UpdateTrust.ReadSmall(stream,UpdateTrust.MaxManifest));
     using(Stream stream=Resource("uninstall.exe"))UpdateTrust.CheckHash(stream,manifest.UninstallerBytes,manifest.UninstallerSha256);
     return embedded=manifest;
   }

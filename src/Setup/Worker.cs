@@ -68,7 +68,7 @@ namespace IxteTix.Setup {
             if (!IsUpdate) return;
             if (InstallEngine.SteamDirectory(UpdateTarget)) throw new InvalidDataException("This installation is managed by Steam.");
             var metaPath = Path.Combine(UpdateTarget, "ixtetix-release.json");
-            using (var metaSource = System.IO.File.OpenRead(metaPath)) if (UpdateTrust.InstalledMetadata(UpdateTrust.ReadSmall(metaSource, 262144)).Channel != "website") throw new InvalidDataException("This installer cannot update another edition.");
+            using (var metaSource = System.IO.File.OpenRead(metaPath)) if (UpdateTrust.InstalledMetadata(UpdateTrust.ReadSmall(metaSource, UpdateTrust.MaxManifest)).Channel != "website") throw new InvalidDataException("This installer cannot update another edition.");
             var parts = (ParentIdentity ?? "").Split(new[] { ':' });
             int parentId; long started;
             if (parts.Length != 2 || !int.TryParse(parts[0], out parentId) || parentId <= 0 || !long.TryParse(parts[1], out started)) throw new InvalidDataException("Invalid update parent.");
