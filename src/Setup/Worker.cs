@@ -67,24 +67,23 @@ namespace IxteTix.Setup {
         public static void WaitForParent() {
             if (!IsUpdate) return;
             if (InstallEngine.SteamDirectory(UpdateTarget)) throw new InvalidDataException("This installation is managed by Steam.");
-            var metaPath = Path.Combine(UpdateTarget, "ixtetix-release.json");
-            using (var metaSource = System.IO.File.OpenRead(metaPath)) if (UpdateTrust.InstalledMetadata(UpdateTrust.ReadSmall(metaSource, UpdateTrust.MaxManifest)).Channel != "website") throw new InvalidDataException("This installer cannot update another edition.");
+            var metaPath = Path.Combine(UpdateTarget, InstallEngine.MarkerName);
+            using (var metaSource = File.OpenRead(metaPath)) if (UpdateTrust.InstalledMetadata(UpdateTrust.ReadSmall(metaSource, UpdateTrust.MaxManifest)).Channel != "website") throw new InvalidDataException("This installer cannot update another edition.");
             var parts = (ParentIdentity ?? "").Split(new[] { ':' });
             int parentId; long started;
             if (parts.Length != 2 || !int.TryParse(parts[0], out parentId) || parentId <= 0 || !long.TryParse(parts[1], out started)) throw new InvalidDataException("Invalid update parent.");
             System.Diagnostics.Process process = null;
             try { process = System.Diagnostics.Process.GetProcessById(parentId); } catch (ArgumentException) {}
             if (process != null) using (process) if (!process.HasExited) {
-                DateTime created = process.StartTime;
-                if (created.ToFileTimeUtc() != started || !string.Equals(process.MainModule.FileName, Path.Combine(UpdateTarget, "IxteTix.exe"), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Invalid update parent.");
+                if (process.StartTime.ToFileTimeUtc() != started || !string.Equals(process.MainModule.FileName, Path.Combine(UpdateTarget, "IxteTix.exe"), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Invalid update parent.");
                 if (!process.WaitForExit(120000)) throw new IOException("The running application did not exit.");
             }
-            var start = DateTime.UtcNow.AddSeconds(10);
+            var deadline = DateTime.UtcNow.AddSeconds(10);
             while (true) {
                 bool running = false;
-                foreach (var process2 in System.Diagnostics.Process.GetProcessesByName("IxteTix")) using (process2) { try { if (!process2.HasExited && string.Equals(process2.MainModule.FileName, Path.Combine(UpdateTarget, "IxteTix.exe"), StringComparison.OrdinalIgnoreCase)) running = true; } catch (System.ComponentModel.Win32Exception) {} catch (InvalidOperationException) {} }
+                foreach (var other in System.Diagnostics.Process.GetProcessesByName("IxteTix")) using (other) { try { if (!other.HasExited && string.Equals(other.MainModule.FileName, Path.Combine(UpdateTarget, "IxteTix.exe"), StringComparison.OrdinalIgnoreCase)) running = true; } catch (System.ComponentModel.Win32Exception) {} catch (InvalidOperationException) {} }
                 if (!running) return;
-                if (DateTime.UtcNow > start) throw new IOException("The running application did not exit.");
+                if (DateTime.UtcNow > deadline) throw new IOException("The running application did not exit.");
                 Thread.Sleep(200);
             }
         }
