@@ -41,8 +41,7 @@ namespace IxteTix.Setup
 
     public static class UpdateTrust
     {
-        const string StableKeyId = "ixtetix-updates-20261106";
-        public const string KeyId = StableKeyId;
+        public const string KeyId = "ixtetix-updates-20261106";
         public const string ManifestUrl = "https://updates.vendor.example/channels/stable/windows-x64.json";
         public const int MaxManifest = 256 * 1024;
         public const long MaxArtifact = 512L * 1024 * 1024;
@@ -72,7 +71,7 @@ namespace IxteTix.Setup
         {
             return VerifyWithKey<T>(bytes, PublicXml());
         }
-        internal static T VerifyWithKey<T>(byte[] bytes, string publicXml, string keyId = StableKeyId)
+        internal static T VerifyWithKey<T>(byte[] bytes, string publicXml, string keyId = KeyId)
         {
             if(bytes == null || bytes.Length > MaxManifest) throw new InvalidDataException("Invalid package signature.");
             SignedEnvelope envelope = Package.Json.Deserialize<SignedEnvelope>(Encoding.UTF8.GetString(bytes));
