@@ -56,7 +56,7 @@ namespace IxteTix.Setup
                 dialog.SetTitle(chinese ? "选择 IxteTix 安装位置" : "Choose a folder for IxteTix");
                 dialog.SetOkButtonLabel(chinese ? "选择此文件夹" : "Select folder");
                 dialog.SetFileNameLabel(chinese ? "文件夹路径：" : "Folder path:");
-                string full = current;
+                string full;
                 try { full = System.IO.Path.GetFullPath(current); } catch(Exception) { full = null; }
                 if(!string.IsNullOrEmpty(full))
                 {
